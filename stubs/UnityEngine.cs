@@ -110,7 +110,7 @@ namespace UnityEngine
             }
             var type = value.GetType();
             if (type.IsGenericType && type.Namespace == "System.Collections.Generic") return Activator.CreateInstance(type, value);
-            if (!type.IsClass || !Attribute.IsDefined(type, typeof(SerializableAttribute))) return value;
+            if (!type.IsClass || type.Assembly == typeof(object).Assembly || !Attribute.IsDefined(type, typeof(SerializableAttribute))) return value;
             var clone = typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(value, null);
             for (var t = type; t != null && t != typeof(object); t = t.BaseType)
                 foreach (var field in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))

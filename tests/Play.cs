@@ -1,0 +1,32 @@
+using System.Linq;
+using Artificer.Example;
+using UnityEngine;
+
+namespace Artificer.Tests
+{
+    /// <summary>Steps that the tests share: deploying a pack as the player does, and placing creatures.</summary>
+    internal static class Play
+    {
+        internal static ArtificerSummon Deploy(World world, int kind, int tier)
+        {
+            world.Wear(tier);
+            world.Give(ArtificerPlugin.PackNames[kind]);
+            Host.Frame(World.Step);
+            world.Attack();
+            return World.Contraption;
+        }
+
+        internal static Character Creature(Vector3 position, Character.Faction faction = Character.Faction.ForestMonsters, bool tamed = false)
+        {
+            var creature = new GameObject("creature").AddComponent<Character>();
+            creature.transform.position = position;
+            creature.gameObject.AddComponent<BoxCollider>().center = Vector3.up * .5f;
+            creature.m_faction = faction; creature.m_tamed = tamed; creature.m_health = 300;
+            return creature;
+        }
+
+        internal static ZDO Zdo(ArtificerSummon summon) => summon.GetComponent<ZNetView>().GetZDO();
+
+        internal static bool Exists(string name) => Object.FindObjectsByType<Transform>(FindObjectsSortMode.None).Any(t => t.name == name);
+    }
+}
