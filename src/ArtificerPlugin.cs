@@ -364,8 +364,8 @@ namespace Artificer
 
         internal static AudioClip GetObliteratorSound()
         {
-            // Shares the placement clip; obliteratorThunder is not read here.
-            return GetPlacementSound();
+            // The thunder clip picked in Register; null falls back to the generated thunder.
+            return obliteratorThunder;
         }
 
         internal static AudioClip GetPlacementSound()

@@ -314,6 +314,7 @@ public sealed class ArtificerSummon : MonoBehaviour, Hoverable, Interactable
             if (clip != null && (clip.name.IndexOf("incinerat", StringComparison.OrdinalIgnoreCase) >= 0 || clip.name.IndexOf("lightning", StringComparison.OrdinalIgnoreCase) >= 0)) { animator.Play(clip.name, 0, 0); break; }
       BlastEverything(8);
       DigSmallCrater();
+      PlayDestructionEffect();
     }
     finally { ArtificerLightning.Strike(transform.position + Vector3.up * .35f, ArtificerPlugin.GetObliteratorSound()); }
   }
