@@ -122,7 +122,7 @@ namespace UnityEngine
             live.OfType<T>().Where(o => o is Component c && c.go.InScene && c.go.activeInHierarchy).ToArray();
     }
 
-    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
+    public enum PrimitiveType { Sphere, Cube }
 
     public sealed class GameObject : Object
     {

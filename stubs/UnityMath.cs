@@ -19,9 +19,7 @@ namespace UnityEngine
         public Vector3 normalized => magnitude > 1e-5f ? this * (1f / magnitude) : zero;
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
-        public static Vector3 operator -(Vector3 a) => new Vector3(-a.x, -a.y, -a.z);
         public static Vector3 operator *(Vector3 a, float d) => new Vector3(a.x * d, a.y * d, a.z * d);
-        public static Vector3 operator *(float d, Vector3 a) => a * d;
         public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
         public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
         internal static Vector3 Cross(Vector3 a, Vector3 b) => new Vector3(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
@@ -118,7 +116,6 @@ namespace UnityEngine
             }
         }
         private static float Wrap(double radians) { var d = (float)(radians * Mathf.Rad2Deg) % 360f; return d < 0 ? d + 360f : d; }
-        public override string ToString() => eulerAngles.ToString();
     }
 
     public struct Mathf
@@ -170,7 +167,6 @@ namespace UnityEngine
                 default: return new Color(V, p, q);
             }
         }
-        public override string ToString() => $"RGBA({r:0.000}, {g:0.000}, {b:0.000}, {a:0.000})";
     }
 
     public struct Color32
@@ -188,7 +184,6 @@ namespace UnityEngine
         public Vector3 center { get; }
         public Vector3 size { get; }
         public Vector3 min => center - size * .5f;
-        internal Vector3 max => center + size * .5f;
     }
 
     public struct Rect

@@ -106,7 +106,6 @@ namespace UnityEngine
         public Texture GetTexture(string name) => textures.TryGetValue(name, out var texture) ? texture : null;
         public void SetTexture(string name, Texture value) => textures[name] = value;
         public void SetInt(string name, int value) => ints[name] = value;
-        internal int GetInt(string name) => ints.TryGetValue(name, out var value) ? value : 0;
     }
 
     public abstract class Renderer : Component
@@ -299,13 +298,12 @@ namespace UnityEngine
         public delegate void PCMReaderCallback(float[] data);
         public delegate void PCMSetPositionCallback(int position);
         internal float[] samples;
-        private int frequency;
-        public float length => samples.Length / (float)frequency;
+        public float length { get; private set; }
 
         /// <summary>A clip that is not streamed is filled at once by calling the reader.</summary>
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream, PCMReaderCallback pcmreadercallback, PCMSetPositionCallback pcmsetpositioncallback)
         {
-            var clip = new AudioClip { name = name, frequency = frequency, samples = new float[lengthSamples * channels] };
+            var clip = new AudioClip { name = name, length = lengthSamples / (float)frequency, samples = new float[lengthSamples * channels] };
             pcmsetpositioncallback?.Invoke(0);
             for (var at = 0; at < clip.samples.Length; at += 4096)
             {
