@@ -16,18 +16,14 @@ namespace Artificer.Example
 
             var world = new World(distance);
             var player = world.Player;
-            world.Wear(tier);
-            world.Give(ArtificerPlugin.PackNames[kind]);
+            Console.WriteLine($"Before: stamina {player.GetStamina()}, eitr {player.GetEitr()}");
+            var summon = world.Deploy(kind, tier);
             player.GetTotalFoodValue(out _, out _, out var foodEitr);
             Console.WriteLine($"Armour tier {tier}: maximum eitr from food {foodEitr}");
-            Console.WriteLine($"Before: stamina {player.GetStamina()}, eitr {player.GetEitr()}");
-            Host.Frame(World.Step);
-            world.Attack();
             Console.WriteLine($"After: stamina {player.GetStamina()}, eitr {player.GetEitr()}");
             var messages = 0;
             void PrintMessages() { foreach (var message in player.m_messages.Skip(messages)) Console.WriteLine("Message: " + message); messages = player.m_messages.Count; }
             PrintMessages();
-            var summon = World.Contraption;
             if (summon == null) { Console.WriteLine("Nothing deployed"); return 0; }
             var view = summon.GetComponent<ZNetView>();
             Console.WriteLine($"Deployed {summon.name} at {summon.transform.position}, {view.GetZDO().GetFloat("artificer_remaining")} s");

@@ -74,6 +74,16 @@ namespace Artificer.Example
             foreach (var slot in new[] { "Hood", "Tunic", "Trousers" }) Give(ArtificerPlugin.GearNames[tier] + slot);
         }
 
+        /// <summary>Wears the tier's set, holds the kind's pack, lets a frame pass and attacks; returns what was deployed.</summary>
+        public ArtificerSummon Deploy(int kind, int tier)
+        {
+            Wear(tier);
+            Give(ArtificerPlugin.PackNames[kind]);
+            Host.Frame(Step);
+            Attack();
+            return Contraption;
+        }
+
         /// <summary>Presses attack for one frame.</summary>
         public void Attack() { Host.PressMouse(); Host.Frame(Step); }
 

@@ -10,7 +10,7 @@ namespace Artificer.Tests
         public void BallistaDeploysAtTheAimedPointAndSpendsItsCost()
         {
             var world = new World(creatureDistance: 40);
-            var summon = Play.Deploy(world, 2, 1);
+            var summon = world.Deploy(2, 1);
             Assert.Equal(84f, world.Player.GetStamina());
             Assert.Equal(125f, world.Player.GetEitr());
             Assert.True(summon.gameObject.activeSelf);
@@ -54,7 +54,7 @@ namespace Artificer.Tests
         public void OnlyOneShieldAndNoDeployOntoAContraption()
         {
             var world = new World(creatureDistance: 40);
-            Assert.NotNull(Play.Deploy(world, 3, 2));
+            Assert.NotNull(world.Deploy(3, 2));
             world.Aim(new Vector3(-2, 0, 2));
             world.Attack();
             Assert.Equal("Only one shield at a time", world.Player.m_messages[^1]);

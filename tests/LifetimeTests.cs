@@ -10,7 +10,7 @@ namespace Artificer.Tests
         public void TwigExpiresAfterSixtySecondsAndBreaks()
         {
             var world = new World(creatureDistance: 40);
-            var twig = Play.Deploy(world, 1, 0);
+            var twig = world.Deploy(1, 0);
             World.Run(59.9f);
             Assert.InRange(Play.Zdo(twig).GetFloat("artificer_remaining"), .01f, .4f);
             Assert.False(Play.Zdo(twig).GetBool("artificer_removing"));
@@ -27,7 +27,7 @@ namespace Artificer.Tests
         public void OwnerDismantlesABallista()
         {
             var world = new World(creatureDistance: 40);
-            var ballista = Play.Deploy(world, 2, 1);
+            var ballista = world.Deploy(2, 1);
             Assert.True(ballista.Interact(world.Player, false, false));
             Assert.True(Play.Zdo(ballista).GetBool("artificer_removing"));
             World.Run(.9f);
@@ -38,7 +38,7 @@ namespace Artificer.Tests
         public void DismantlingIsRefusedToOthersToAHeldKeyAndForTheObliterator()
         {
             var world = new World(creatureDistance: 40);
-            var ballista = Play.Deploy(world, 2, 1);
+            var ballista = world.Deploy(2, 1);
             Assert.Equal("Artificer Ballista\nExpires in 60s\nPress E to dismantle", ballista.GetHoverText());
             var other = new GameObject("other").AddComponent<Player>();
             Assert.False(ballista.Interact(other, false, false));
@@ -46,7 +46,7 @@ namespace Artificer.Tests
             Assert.False(Play.Zdo(ballista).GetBool("artificer_removing"));
 
             world = new World(creatureDistance: 40);
-            var obliterator = Play.Deploy(world, 4, 3);
+            var obliterator = world.Deploy(4, 3);
             Assert.Equal("Artificer Obliterator\nExpires in 10s", obliterator.GetHoverText());
             Assert.False(obliterator.Interact(world.Player, false, false));
         }
@@ -55,7 +55,7 @@ namespace Artificer.Tests
         public void CopyOwnedElsewhereFollowsItsZdoAndNeverStrikes()
         {
             var world = new World(creatureDistance: 1);
-            var twig = Play.Deploy(world, 1, 0);
+            var twig = world.Deploy(1, 0);
             var zdo = Play.Zdo(twig);
             zdo.m_owner = 2;
             World.Run(3f);

@@ -4,18 +4,9 @@ using UnityEngine;
 
 namespace Artificer.Tests
 {
-    /// <summary>Steps that the tests share: deploying a pack as the player does, and placing creatures.</summary>
+    /// <summary>Steps that the tests share: placing creatures and reading what a contraption holds.</summary>
     internal static class Play
     {
-        internal static ArtificerSummon Deploy(World world, int kind, int tier)
-        {
-            world.Wear(tier);
-            world.Give(ArtificerPlugin.PackNames[kind]);
-            Host.Frame(World.Step);
-            world.Attack();
-            return World.Contraption;
-        }
-
         internal static Character Creature(Vector3 position, Character.Faction faction = Character.Faction.ForestMonsters, bool tamed = false)
         {
             var creature = new GameObject("creature").AddComponent<Character>();

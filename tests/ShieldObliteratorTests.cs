@@ -18,7 +18,7 @@ namespace Artificer.Tests
         public void ShieldHoldsACreatureAtItsEdgeAndDestroysAProjectile()
         {
             var world = new World(creatureDistance: 10);
-            var shield = Play.Deploy(world, 3, 2);
+            var shield = world.Deploy(3, 2);
             Assert.False(shield.GetComponentsInChildren<MeshRenderer>(true).Single(r => r.name == "Bubble").enabled);
             Assert.Equal(14.5f, shield.GetComponentsInChildren<Transform>().Single(t => t.name == "Artificer shield field").lossyScale.x);
             var projectile = Fire(new Vector3(0, 1, 15), new Vector3(0, 0, -10));
@@ -31,7 +31,7 @@ namespace Artificer.Tests
         public void ShieldLetsPlayersAndTamedCreaturesPassAndCatchesFastProjectiles()
         {
             var world = new World(creatureDistance: 40);
-            Play.Deploy(world, 3, 2);
+            world.Deploy(3, 2);
             var tamed = Play.Creature(new Vector3(0, 0, 12), tamed: true);
             tamed.gameObject.AddComponent<Walker>();
             var through = Fire(new Vector3(0, 1, 14), new Vector3(0, 0, -600));
@@ -51,7 +51,7 @@ namespace Artificer.Tests
             var world = new World(creatureDistance: 4);
             Object.Destroy(world.Creature.GetComponent<Walker>());
             var far = Play.Creature(World.Target + new Vector3(12, 0, 0));
-            var obliterator = Play.Deploy(world, 4, 3);
+            var obliterator = world.Deploy(4, 3);
             Assert.Equal("Obliterator charging! Clear the marked area!", world.Player.m_messages[^1]);
             Assert.Equal(65, obliterator.GetComponentInChildren<LineRenderer>().positionCount);
             world.Player.transform.position = new Vector3(0, 0, -6);

@@ -11,7 +11,7 @@ namespace Artificer.Tests
         public void TrapStrikesOnceForSeventyFiveThenGoes()
         {
             var world = new World(creatureDistance: 1.5f);
-            var trap = Play.Deploy(world, 0, 0);
+            var trap = world.Deploy(0, 0);
             var arm = trap.GetComponentsInChildren<MeshFilter>().Single(m => m.sharedMesh.name == "Arm1").transform;
             Assert.True(Quaternion.Angle(arm.localRotation, Quaternion.identity) > 60);
             World.Run(.32f);
@@ -29,7 +29,7 @@ namespace Artificer.Tests
         public void TwigStrikesEveryOnePointEightSeconds()
         {
             var world = new World(creatureDistance: 1);
-            var twig = Play.Deploy(world, 1, 0);
+            var twig = world.Deploy(1, 0);
             World.Run(2f);
             Assert.Equal(200f, world.Creature.m_health);
             Assert.Equal(2, Play.Zdo(twig).GetInt("artificer_twig_attack"));
@@ -42,7 +42,7 @@ namespace Artificer.Tests
             var world = new World(creatureDistance: 20);
             world.Creature.transform.position = new Vector3(20, 0, 3);
             Object.Destroy(world.Creature.GetComponent<Walker>());
-            var ballista = Play.Deploy(world, 2, 1);
+            var ballista = world.Deploy(2, 1);
             var head = ballista.GetComponentsInChildren<Transform>().Single(t => t.name == "ArtificerTurretHead");
             Assert.NotNull(head.GetComponentsInChildren<Transform>().SingleOrDefault(t => t.name == "Neck"));
             Host.Frame(World.Step);
@@ -68,13 +68,13 @@ namespace Artificer.Tests
             };
             var far = Play.Creature(new Vector3(3, 0, 3));
             var near = Play.Creature(new Vector3(-2, 0, 3));
-            Play.Deploy(world, 1, 0);
+            world.Deploy(1, 0);
             World.Run(.5f);
             Assert.Equal(250f, near.m_health);
             Assert.All(ignored.Append(far), c => Assert.Equal(300f, c.m_health));
 
             world = new World(creatureDistance: 40);
-            Play.Deploy(world, 1, 0);
+            world.Deploy(1, 0);
             Object.Destroy(world.Player.gameObject);
             Host.Frame(World.Step);
             world.Creature.transform.position = World.Target + Vector3.forward;
