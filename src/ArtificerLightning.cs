@@ -72,6 +72,7 @@ namespace Artificer
             if (beam.enabled) Redraw();
             RedrawRings();
         }
+        private void OnDestroy() { if (beam != null) Destroy(beam.sharedMaterial); }
         private void RedrawRings()
         {
             if (rings == null) return;

@@ -201,6 +201,8 @@ public sealed class ArtificerSummon : MonoBehaviour, Hoverable, Interactable
     // creatures and missiles more than once.
     if (Kind == 3 && lastShieldPollFrame != Time.frameCount)
     {
+      // Positions recorded before a frame without a poll are stale, so tracking starts over.
+      if (lastShieldPollFrame != Time.frameCount - 1) { LastPositions.Clear(); LastProjectiles.Clear(); }
       lastShieldPollFrame = Time.frameCount;
       foreach (var character in Character.GetAllCharacters().ToArray()) ShieldMovement.Track(character);
       foreach (var projectile in Object.FindObjectsByType<Projectile>(FindObjectsSortMode.None)) ShieldProjectiles.Track(projectile);
@@ -396,6 +398,7 @@ public sealed class ArtificerSummon : MonoBehaviour, Hoverable, Interactable
     var shape = particles.shape; shape.shapeType = ParticleSystemShapeType.Sphere; shape.radius = .45f;
     particles.GetComponent<ParticleSystemRenderer>().material = new(
       Shader.Find("Particles/Additive") ?? Shader.Find("Sprites/Default") ?? Shader.Find("Standard"));
+    Object.Destroy(particles.GetComponent<ParticleSystemRenderer>().sharedMaterial, 2.5f);
     particles.Emit(100);
     Object.Destroy(burst, 2.5f);
   }
@@ -416,6 +419,7 @@ public sealed class ArtificerSummon : MonoBehaviour, Hoverable, Interactable
       {
         mesh = new();
         skinned.BakeMesh(mesh);
+        Object.Destroy(mesh, .85f);
       }
       else
       {
