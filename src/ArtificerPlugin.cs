@@ -57,8 +57,8 @@ namespace Artificer
         /// </summary>
         internal static readonly string[] GearNames = { "ArtificerLeather", "ArtificerMist", "ArtificerAsh", "ArtificerNorth" };
         private static readonly string[] SetNames = { "Tinker's Leathers", "Runewright's Gear", "Cinderwright's Gear", "Stormwright's Gear" };
-        private static readonly object[] destructionEffects = new object[5];
-        private static readonly object[] placementEffects = new object[5];
+        private static readonly object[] destructionEffects = new object[Kinds.Length];
+        private static readonly object[] placementEffects = new object[Kinds.Length];
 
         private void Awake()
         {
@@ -89,7 +89,7 @@ namespace Artificer
             // Unsubscribes at once so registration runs a single time even if vanilla prefabs
             // become available again.
             PrefabManager.OnVanillaPrefabsAvailable -= Register;
-            for (int i = 0; i < 5; i++)
+            for (int i = 0; i < Kinds.Length; i++)
             {
                 // The first name in Visuals[i] that resolves is used. If none resolves, this kind
                 // gets no summon or pack, and summons stays without that key.
@@ -269,7 +269,7 @@ namespace Artificer
                 summons[i] = model;
                 AddPack(i, visual);
             }
-            for (int t = 0; t < 4; t++) AddArmorTier(t);
+            for (int t = 0; t < GearNames.Length; t++) AddArmorTier(t);
             AddArtificerCrossbow();
             Logger.LogInfo("Registered " + summons.Count + " contraption prefabs, four armour tiers and an Artificer crossbow");
         }
@@ -488,7 +488,7 @@ namespace Artificer
             // speed per tier. Example: tier 2 shows "shield and earlier packs" and "+40%".
             effect.m_tooltip = "+50 maximum Eitr\n+50% Eitr regeneration\nUnlocks " + (tier == 0 ? "trap and twig" : Kinds[tier + 1].ToLowerInvariant() + " and earlier packs") + "\n" + (tier > 0 ? "+" + (20 * tier) + "% crossbow reload speed\n" : "");
             ItemManager.Instance.AddStatusEffect(new CustomStatusEffect(effect, false));
-            for (int i = 0; i < 3; i++)
+            for (int i = 0; i < GearSlots.Length; i++)
             {
                 // The first resource costs 8 + 4 * tier. Example: tier 3 needs 20 Gold, 8
                 // FrostCore and 6 Carapace per piece.
@@ -496,7 +496,7 @@ namespace Artificer
                 var item = new CustomItem(GearNames[tier] + GearSlots[i], iconSource[i], config);
                 var shared = item.ItemDrop.m_itemData.m_shared;
                 shared.m_name = config.Name; shared.m_description = config.Description; shared.m_setName = GearNames[tier];
-                shared.m_setSize = 3; shared.m_setStatusEffect = effect; shared.m_equipStatusEffect = null;
+                shared.m_setSize = GearSlots.Length; shared.m_setStatusEffect = effect; shared.m_equipStatusEffect = null;
                 // The set icon is taken from the hood, which is registered first.
                 if (i == 0 && shared.m_icons != null && shared.m_icons.Length > 0) effect.m_icon = shared.m_icons[0];
                 // Trousers are not recoloured. Tunics, and the tier 1 hood, use the narrower

@@ -690,8 +690,8 @@ public sealed class ArtificerSummon : MonoBehaviour, Hoverable, Interactable
     boundary.startWidth = boundary.endWidth = Kind == 4 ? .14f : .08f;
     boundary.material = Translucent(Kind == 4 ? new(1, .2f, .05f, .85f) : new(.3f, .8f, 1, .8f));
     boundary.startColor = boundary.endColor = Kind == 4 ? new(1, .2f, .05f, .85f) : new(.3f, .8f, 1, .8f);
-    for (var i = 0; i < 65; ++i)
-    { var angle = i * Mathf.PI * 2 / 64; boundary.SetPosition(i, new(Mathf.Cos(angle) * radius, .15f, Mathf.Sin(angle) * radius)); }
+    for (var i = 0; i < boundary.positionCount; ++i)
+    { var angle = i * Mathf.PI * 2 / (boundary.positionCount - 1); boundary.SetPosition(i, new(Mathf.Cos(angle) * radius, .15f, Mathf.Sin(angle) * radius)); }
   }
 
   internal static void Contain(Character character, Vector3 previous)
