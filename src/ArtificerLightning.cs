@@ -81,18 +81,18 @@ namespace Artificer
                 // Each ring starts .09 s after the previous one and grows over .52 s; ring 2
                 // begins at .18 s and ends at .70 s, inside the .85 s Lifetime.
                 float p = Mathf.Clamp01((elapsed - layer * .09f) / .52f);
-                LineRenderer selected = rings[layer];
-                selected.enabled = elapsed >= layer * .09f && p < 1f;
-                if (!selected.enabled) continue;
+                LineRenderer ring = rings[layer];
+                ring.enabled = elapsed >= layer * .09f && p < 1f;
+                if (!ring.enabled) continue;
                 // Radius goes from .7 to 8 while alpha drops from .8 to 0.
                 float radius = .7f + 7.3f*p;
                 Color color = new Color(.28f,.74f,1f,.8f*(1f-p));
-                selected.startColor = selected.endColor = color;
-                for (int i = 0; i < selected.positionCount; i++) {
+                ring.startColor = ring.endColor = color;
+                for (int i = 0; i < ring.positionCount; i++) {
                     // Dividing by positionCount - 1 puts the last point at 2π, so the circle
                     // closes on the first point.
-                    float angle = i*Mathf.PI*2f/(selected.positionCount-1);
-                    selected.SetPosition(i,new Vector3(Mathf.Cos(angle)*radius,-.25f,Mathf.Sin(angle)*radius));
+                    float angle = i*Mathf.PI*2f/(ring.positionCount-1);
+                    ring.SetPosition(i,new Vector3(Mathf.Cos(angle)*radius,-.25f,Mathf.Sin(angle)*radius));
                 }
             }
         }

@@ -301,13 +301,13 @@ namespace Artificer
                 var copy = to.gameObject.AddComponent<SkinnedMeshRenderer>();
                 copy.sharedMesh = skinned.sharedMesh; copy.sharedMaterials = skinned.sharedMaterials; copy.enabled = skinned.enabled;
             }
-            bool copiedSkinned = false;
-            bool copiedLod = false;
+            bool copiedInactiveVisual = false;
+            bool activeVisualShown = false;
             // With includeInactive, any active child holding an enabled skinned renderer counts as
             // one visual already present.
             if (includeInactive)
                 foreach (Transform child in from)
-                    if (child.gameObject.activeSelf && child.GetComponentsInChildren<SkinnedMeshRenderer>(false).Any(r => r.enabled)) copiedLod = true;
+                    if (child.gameObject.activeSelf && child.GetComponentsInChildren<SkinnedMeshRenderer>(false).Any(r => r.enabled)) activeVisualShown = true;
             for (int i = 0; i < from.childCount; i++)
             {
                 var child = from.GetChild(i);
@@ -319,8 +319,8 @@ namespace Artificer
                     // Among inactive children with visual geometry, at most one is copied, and
                     // none when an active one already shows; this keeps duplicate variants from
                     // overlapping.
-                    if (visualChild && (copiedSkinned || copiedLod)) continue;
-                    if (visualChild) copiedSkinned = true;
+                    if (visualChild && (copiedInactiveVisual || activeVisualShown)) continue;
+                    if (visualChild) copiedInactiveVisual = true;
                 }
                 var copy = new GameObject(child.name); copy.transform.SetParent(to, false);
                 copy.transform.localPosition = child.localPosition; copy.transform.localRotation = child.localRotation; copy.transform.localScale = child.localScale;
@@ -400,11 +400,11 @@ namespace Artificer
             // but the Obliterator plays its destroyed effect; all but the trap
             // also play the trap's effect as the dismantle sound.
             if (kind != 4) PlayBuildingDestroyed(kind, position, rotation);
-            const int build = 0;
+            const int trap = 0;
             // Uses the trap's destroyed effect as the shared dismantle sound, so the trap plays it
             // once instead of twice.
-            if (kind != build && destructionEffects[build] != null)
-                PlayEffect(destructionEffects[build], position, rotation, "dismantle sound");
+            if (kind != trap && destructionEffects[trap] != null)
+                PlayEffect(destructionEffects[trap], position, rotation, "dismantle sound");
         }
 
         private static void PlayBuildingPlaced(int kind, Player player, Vector3 position, Quaternion rotation)
@@ -554,10 +554,8 @@ namespace Artificer
                             {
                                 Color.RGBToHSV(pixels[i], out float h, out float s, out float v);
                                 bool greenLeather = h > .18f && h < .49f && s > .16f;
-                                // Any pixel with some saturation and brightness counts here, not
-                                // only red ones.
-                                bool redLeather = s > .13f && v > .12f;
-                                if (tunic ? greenLeather : redLeather)
+                                bool saturated = s > .13f && v > .12f;
+                                if (tunic ? greenLeather : saturated)
                                 {
                                     // The hue becomes 0.075 (orange); saturation is raised to at
                                     // least 0.50 or 0.55, and brightness and alpha are kept.

@@ -442,9 +442,9 @@ public sealed class ArtificerSummon : MonoBehaviour, Hoverable, Interactable
           shard.GetComponent<MeshRenderer>().sharedMaterial = renderer.sharedMaterial;
           // 2.39996 rad is the golden angle, so successive fragments spread evenly around the
           // circle without lining up.
-          var a = fragments * 2.39996f;
+          var angle = fragments * 2.39996f;
           breakParts.Add(new() { Part = shard.transform, Position = shard.transform.position, Rotation = shard.transform.rotation,
-            Scatter = new(Mathf.Cos(a) * (Kind == 4 ? 3.5f : .9f), Kind == 4 ? 1.7f : .4f, Mathf.Sin(a) * (Kind == 4 ? 3.5f : .9f)) });
+            Scatter = new(Mathf.Cos(angle) * (Kind == 4 ? 3.5f : .9f), Kind == 4 ? 1.7f : .4f, Mathf.Sin(angle) * (Kind == 4 ? 3.5f : .9f)) });
           Object.Destroy(shard, .85f);
           ++fragments;
         }
@@ -457,9 +457,9 @@ public sealed class ArtificerSummon : MonoBehaviour, Hoverable, Interactable
         part.transform.localScale = renderer.transform.lossyScale;
         part.AddComponent<MeshFilter>().sharedMesh = mesh;
         part.AddComponent<MeshRenderer>().sharedMaterials = renderer.sharedMaterials;
-        var a = fragments * 2.39996f;
+        var angle = fragments * 2.39996f;
         breakParts.Add(new() { Part = part.transform, Position = part.transform.position, Rotation = part.transform.rotation,
-          Scatter = new(Mathf.Cos(a) * .7f, .45f + (fragments % 3) * .12f, Mathf.Sin(a) * .7f) });
+          Scatter = new(Mathf.Cos(angle) * .7f, .45f + (fragments % 3) * .12f, Mathf.Sin(angle) * .7f) });
         Object.Destroy(part, .85f); ++fragments;
       }
       renderer.enabled = false;
@@ -718,19 +718,19 @@ public sealed class ArtificerSummon : MonoBehaviour, Hoverable, Interactable
     if (owner == null || target == null || target.IsPlayer() || target.IsTamed()) return false;
     // Factions are compared by name. Creatures in the owner's faction, and the two named neutral
     // factions, are never targets.
-    var a = target.GetFaction().ToString();
-    return a != owner.GetFaction().ToString() && a != "AnimalsVeg" && a != "Dverger";
+    var faction = target.GetFaction().ToString();
+    return faction != owner.GetFaction().ToString() && faction != "AnimalsVeg" && faction != "Dverger";
   }
 
   private sealed class BreakPart { internal Transform Part; internal Vector3 Position; internal Quaternion Rotation; internal Vector3 Scatter; }
 
   private static class ShieldMovement
   {
-    internal static void Track(Character __instance)
+    internal static void Track(Character character)
     {
-      if (__instance == null) return;
-      if (LastPositions.TryGetValue(__instance, out var previous)) Contain(__instance, previous);
-      LastPositions[__instance] = __instance.transform.position;
+      if (character == null) return;
+      if (LastPositions.TryGetValue(character, out var previous)) Contain(character, previous);
+      LastPositions[character] = character.transform.position;
       // Above 1024 entries, keys whose Unity object has been destroyed (which compare equal to
       // null) are pruned.
       if (LastPositions.Count > 1024) foreach (var key in LastPositions.Keys.Where(k => k == null).ToArray()) LastPositions.Remove(key);
@@ -739,13 +739,13 @@ public sealed class ArtificerSummon : MonoBehaviour, Hoverable, Interactable
 
   private static class ShieldProjectiles
   {
-    internal static void Track(Projectile __instance)
+    internal static void Track(Projectile projectile)
     {
-      if (__instance == null) return;
-      var netView = __instance.GetComponent<ZNetView>();
+      if (projectile == null) return;
+      var netView = projectile.GetComponent<ZNetView>();
       if (netView != null && !netView.IsOwner()) return;
-      var current = __instance.transform.position;
-      if (LastProjectiles.TryGetValue(__instance, out var previous))
+      var current = projectile.transform.position;
+      if (LastProjectiles.TryGetValue(projectile, out var previous))
         foreach (var shield in All.ToArray())
         {
           if (shield == null || shield.removing || shield.Kind != 3 || shield.view == null || !shield.view.IsValid()) continue;
@@ -758,9 +758,9 @@ public sealed class ArtificerSummon : MonoBehaviour, Hoverable, Interactable
           // caught.
           var nearest = segment.sqrMagnitude > .0001f ? Mathf.Clamp01(Vector3.Dot(center - previous, segment) / segment.sqrMagnitude) : 0;
           if (wasInside != isInside || (!wasInside && !isInside && Vector3.Distance(previous + segment * nearest, center) < ShieldRadius))
-          { LastProjectiles.Remove(__instance); if (netView != null && netView.IsValid()) netView.Destroy(); else Object.Destroy(__instance.gameObject); return; }
+          { LastProjectiles.Remove(projectile); if (netView != null && netView.IsValid()) netView.Destroy(); else Object.Destroy(projectile.gameObject); return; }
         }
-      LastProjectiles[__instance] = current;
+      LastProjectiles[projectile] = current;
       if (LastProjectiles.Count > 1024) foreach (var key in LastProjectiles.Keys.Where(k => k == null).ToArray()) LastProjectiles.Remove(key);
     }
   }
