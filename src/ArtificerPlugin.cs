@@ -264,7 +264,7 @@ namespace Artificer
                 // ZNetView must be on the template before AddPrefab so spawned copies are
                 // networked.
                 model.AddComponent<ZNetView>();
-                var behaviour = model.AddComponent<ArtificerSummon>(); behaviour.Kind = i;
+                model.AddComponent<ArtificerSummon>().Kind = i;
                 PrefabManager.Instance.AddPrefab(model);
                 summons[i] = model;
                 AddPack(i, visual);
@@ -725,7 +725,7 @@ namespace Artificer
         {
             // Checked again since Deploy can be reached without Update's checks.
             if (tier < RequiredTier[kind]) return;
-            float cost = Eitr[kind]; if (p.GetStamina() < Stamina[kind] || p.GetEitr() < cost) { if (p.GetStamina() < Stamina[kind]) FlashResourceBar(false); if (p.GetEitr() < cost) FlashResourceBar(true); return; }
+            if (p.GetStamina() < Stamina[kind] || p.GetEitr() < Eitr[kind]) { if (p.GetStamina() < Stamina[kind]) FlashResourceBar(false); if (p.GetEitr() < Eitr[kind]) FlashResourceBar(true); return; }
             // Permit only one laid shield at a time.
             if (kind == 3 && ArtificerSummon.HasShield(p.GetPlayerID()))
             {
@@ -733,12 +733,12 @@ namespace Artificer
                 return;
             }
             // Resources are spent only after every check passes, including the one-shield limit.
-            p.UseStamina(Stamina[kind]); p.UseEitr(cost);
+            p.UseStamina(Stamina[kind]); p.UseEitr(Eitr[kind]);
             // Rotation is the player's facing flattened onto the ground plane, so the contraption
             // stands upright.
             var go = UnityEngine.Object.Instantiate(summons[kind], point, Quaternion.LookRotation(Vector3.ProjectOnPlane(p.transform.forward, Vector3.up))); go.SetActive(true);
             // Initialize must run after activation, with the owner ID that HasShield checks.
-            var behaviour = go.GetComponent<ArtificerSummon>(); behaviour.Initialize(p.GetPlayerID(), tier);
+            go.GetComponent<ArtificerSummon>().Initialize(p.GetPlayerID(), tier);
             if (kind != 4) PlayBuildingPlaced(kind, p, point, go.transform.rotation);
             else
             {
@@ -754,7 +754,7 @@ namespace Artificer
             // SetTrigger is found with a single string parameter; without it, the animator is used
             // only if it has a "place" parameter.
             var trigger = sync != null ? AccessTools.Method(sync.GetType(), "SetTrigger", new[] { typeof(string) }) : null;
-            if (trigger != null) trigger.Invoke(sync, new[] { (object)"place" });
+            if (trigger != null) trigger.Invoke(sync, new object[] { "place" });
             else { var animator = p.GetComponentInChildren<Animator>(); if (animator != null && animator.parameters.Any(x => x.name == "place")) animator.SetTrigger("place"); }
             if (kind == 4)
                 p.Message(MessageHud.MessageType.Center, "Obliterator charging! Clear the marked area!");

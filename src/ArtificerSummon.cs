@@ -275,14 +275,13 @@ public sealed class ArtificerSummon : MonoBehaviour, Hoverable, Interactable
   }
   private IEnumerable<Character> Targets(float radius)
   {
-    var zdo = view.GetZDO(); var ownerId = zdo.GetLong(OwnerKey);
-    var owner = FindOwner(ownerId);
+    var owner = FindOwner(view.GetZDO().GetLong(OwnerKey));
     // With its owner not present among loaded players, a construct has no targets, since hostility
     // is judged against the owner's faction.
     if (owner == null) yield break;
     foreach (var character in Character.GetAllCharacters())
       if (character != null && !character.IsDead() && !character.IsPlayer() &&
-          !character.IsTamed() && IsHostile(owner, character) && (character.transform.position - this.transform.position).sqrMagnitude <= radius * radius)
+          !character.IsTamed() && IsHostile(owner, character) && (character.transform.position - transform.position).sqrMagnitude <= radius * radius)
         yield return character;
   }
 
@@ -355,7 +354,7 @@ public sealed class ArtificerSummon : MonoBehaviour, Hoverable, Interactable
   }
 
   private void DigSmallCrater()
-  { var source = PrefabManager.Instance.GetPrefab("digg_v2"); if (source == null) return; var position = transform.position; var crater = Instantiate(source, position, Quaternion.identity); crater.name = "ArtificerObliteratorCrater"; crater.transform.localScale = Vector3.one * .5f; }
+  { var source = PrefabManager.Instance.GetPrefab("digg_v2"); if (source == null) return; var crater = Instantiate(source, transform.position, Quaternion.identity); crater.name = "ArtificerObliteratorCrater"; crater.transform.localScale = Vector3.one * .5f; }
   private void Remove()
   {
     if (removing) return;
