@@ -56,7 +56,7 @@ public sealed class ArtificerSummon : MonoBehaviour, Hoverable, Interactable
   /// The obliterator cannot be dismantled, and a held key never dismantles anything. Dismiss also
   /// checks that the caller is the stored owner and that this peer owns the view.
   /// </summary>
-  public bool Interact(Humanoid user, bool hold, bool alt) => Kind == 4 || hold || user is not Player player ? false : Dismiss(player.GetPlayerID());
+  public bool Interact(Humanoid user, bool hold, bool alt) => Kind != 4 && !hold && user is Player player && Dismiss(player.GetPlayerID());
   public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
   /// <summary>
   /// Before the first Update has copied the synced timer, remaining is still -1, so the hover text
