@@ -7,28 +7,21 @@ namespace Artificer.Tests
 {
     public class ArmourTests
     {
-        private static (float eitr, float regen, float reload) Bonuses(World world, ItemDrop.ItemData weapon)
-        {
-            world.Player.GetTotalFoodValue(out _, out _, out var eitr);
-            var regen = 1f; new SEMan(world.Player).ModifyEitrRegen(ref regen);
-            return (eitr, regen, weapon.GetWeaponLoadingTime());
-        }
-
         [Fact]
         public void CompleteSetGivesEitrRegenerationAndCrossbowBonuses()
         {
             var world = new World();
             var crossbow = world.Give("ArtificerCrossbow");
-            Assert.Equal((0f, 1f, 4f), Bonuses(world, crossbow));
+            Assert.Equal((0f, 1f, 4f), Play.Bonuses(world, crossbow));
             world.Wear(2);
-            Assert.Equal((50f, 1.5f, 4f / 1.4f), Bonuses(world, crossbow));
+            Assert.Equal((50f, 1.5f, 4f / 1.4f), Play.Bonuses(world, crossbow));
             var bow = world.Give("CrossbowArbalest");
             bow.m_shared.m_skillType = Skills.SkillType.Bows;
             Assert.Equal(4f, bow.GetWeaponLoadingTime());
 
             world = new World();
             world.Wear(0);
-            Assert.Equal((50f, 1.5f, 4f), Bonuses(world, world.Give("ArtificerCrossbow")));
+            Assert.Equal((50f, 1.5f, 4f), Play.Bonuses(world, world.Give("ArtificerCrossbow")));
         }
 
         [Fact]

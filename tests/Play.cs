@@ -4,7 +4,7 @@ using UnityEngine;
 
 namespace Artificer.Tests
 {
-    /// <summary>Steps that the tests share: placing creatures and reading what a contraption holds.</summary>
+    /// <summary>Steps that the tests share: placing creatures, reading the armour bonuses and what a contraption holds.</summary>
     internal static class Play
     {
         internal static Character Creature(Vector3 position, Character.Faction faction = Character.Faction.ForestMonsters, bool tamed = false)
@@ -14,6 +14,13 @@ namespace Artificer.Tests
             creature.gameObject.AddComponent<BoxCollider>().center = Vector3.up * .5f;
             creature.m_faction = faction; creature.m_tamed = tamed; creature.m_health = 300;
             return creature;
+        }
+
+        internal static (float eitr, float regen, float reload) Bonuses(World world, ItemDrop.ItemData weapon)
+        {
+            world.Player.GetTotalFoodValue(out _, out _, out var eitr);
+            var regen = 1f; new SEMan(world.Player).ModifyEitrRegen(ref regen);
+            return (eitr, regen, weapon.GetWeaponLoadingTime());
         }
 
         internal static ZDO Zdo(ArtificerSummon summon) => summon.GetComponent<ZNetView>().GetZDO();

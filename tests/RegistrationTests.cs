@@ -40,17 +40,10 @@ namespace Artificer.Tests
             var world = new World();
             world.Wear(3);
             var crossbow = world.Give("ArtificerCrossbow");
-            var seman = new SEMan(world.Player);
-            float Bonuses()
-            {
-                world.Player.GetTotalFoodValue(out _, out _, out var eitr);
-                var regen = 1f; seman.ModifyEitrRegen(ref regen);
-                return eitr + regen + crossbow.GetWeaponLoadingTime();
-            }
-            Assert.Equal(50f + 1.5f + 2.5f, Bonuses());
+            Assert.Equal((50f, 1.5f, 2.5f), Play.Bonuses(world, crossbow));
             Object.Destroy(Object.FindObjectsByType<ArtificerPlugin>(FindObjectsSortMode.None).Single().gameObject);
             Host.Frame(World.Step);
-            Assert.Equal(0f + 1f + 4f, Bonuses());
+            Assert.Equal((0f, 1f, 4f), Play.Bonuses(world, crossbow));
         }
     }
 }
